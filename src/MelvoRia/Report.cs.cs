@@ -37,7 +37,10 @@ namespace MelvoRia
         public static List<object[]> WlanEvents(DateTime from, DateTime to)
         {
             var list = new List<object[]>();
-            try
+            // The event-log types are used only inside this delegate, so where they are missing
+            // (Mono) the TypeLoadException is raised when it runs, inside the try, and gives the
+            // empty list, instead of when WlanEvents itself is compiled.
+            try { new Action(delegate
             {
                 // The upper bound gets one extra minute so that events logged just after the
                 // period ends are still included. Both bounds are converted to UTC because the
@@ -68,7 +71,7 @@ namespace MelvoRia
                         e = r.ReadEvent();
                     }
                 }
-            }
+            })(); }
             catch { }
             return list;
         }
