@@ -54,7 +54,7 @@ namespace MelvoRia
             // The request belongs to the calling thread, so both on and off are made from the UI
             // thread. Any failure is swallowed, because staying awake is best-effort and must
             // never block starting or stopping a test.
-            try { SetThreadExecutionState(on ? 0x80000001u : 0x80000000u); }
+            try { SetThreadExecutionState(on ? 0x80000003u : 0x80000000u); }
             catch (Exception) { }
         }
 
