@@ -369,6 +369,7 @@ namespace MelvoRia
             T("StartLabel").Text = "Pornește un test nou";
             T("StartIcon").Text = "\uE768";
             F<Button>("StartBtn").Background = B("#16A34A");
+            if (mon.Snap(false).Total == 0) return;
             ShowVerdict();
             FinishFiles();
             // The summary box appears only when the chosen duration ran out. It does not appear
@@ -421,9 +422,9 @@ namespace MelvoRia
             bool running = mon.Running;
             bool done = mon.Finished;
 
-            // The verdict appears once, and only if at least one measurement exists. A test
-            // stopped before its first sample leaves the screen in the "ready" state.
-            if (done && !finishedShown && s.Total > 0) OnFinished();
+            // OnFinished runs once per test. The verdict appears only if at least one measurement
+            // exists: a test stopped before its first sample leaves the screen in the "ready" state.
+            if (done && !finishedShown) OnFinished();
 
             WifiInfo wi = mon.Wifi;
             int big = s.Big(mon.ThresholdSec);

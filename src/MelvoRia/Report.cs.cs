@@ -68,7 +68,7 @@ namespace MelvoRia
                             // An event without a creation time is stamped with the current time.
                             list.Add(new object[] { e.TimeCreated ?? DateTime.Now, (int)e.Id, desc });
                         }
-                        e = r.ReadEvent();
+                        e = list.Count < 500 ? r.ReadEvent() : null;
                     }
                 }
             })(); }
