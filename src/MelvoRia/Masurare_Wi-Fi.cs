@@ -229,7 +229,6 @@ namespace MelvoRia
         string lastBssid = "", lastSsid = "", lastGw = "";
         Thread thread;
         StreamWriter csv;
-        Action bk;
 
         public static string StateName(int s) { switch (s) { case 0: return "Conectat"; case 1: return "Internet căzut"; case 2: return "Routerul nu răspunde"; case 3: return "Wi-Fi deconectat"; } return ""; }
         public static string StateColor(int s) { switch (s) { case 0: return "#22C55E"; case 1: return "#EAB308"; case 2: return "#F97316"; case 3: return "#EF4444"; } return "#64748B"; }
@@ -371,14 +370,13 @@ namespace MelvoRia
                 }
 
                 // T is seconds since Started, rounded to 0.1. Signal -1 and Rssi 0 mean no value.
-                var s = new Sample { T = Math.Round((now - Started).TotalSeconds, 1), State = st, Signal = w.Connected ? w.Signal : -1, Rssi = w.Connected ? w.Rssi : 0, GwMs = gwMs, NetMs = netMs };
-                samples.Add(s);
+                samples.Add(new Sample { T = Math.Round((now - Started).TotalSeconds, 1), State = st, Signal = w.Connected ? w.Signal : -1, Rssi = w.Connected ? w.Rssi : 0, GwMs = gwMs, NetMs = netMs });
                 Wifi = w; Gateway = gw; State = st; GwMs = gwMs; NetMs = netMs; LastTime = now;
                 AdapterName = nic != null ? nic.Description : w.Adapter; AdapterKind = kind;
             }
             // Raised after sync is released and only for the sample that opened an incident.
             // Handler exceptions are swallowed so the measuring loop keeps running.
-            if (isNew && bk != null) { try { bk(); } catch (Exception) { } }
+            if (isNew && IncidentStarted != null) { try { IncidentStarted(); } catch (Exception) { } }
 
             Stage = "csv"; Trace("csv");
             if (csv != null)
@@ -395,11 +393,7 @@ namespace MelvoRia
             Stage = "gata"; Trace("gata");
         }
 
-        /// <summary>
-        /// Lock-free add and remove. The combined delegate is retried until no other thread has
-        /// replaced bk in between.
-        /// </summary>
-        public event Action IncidentStarted { add { Action o; Action c; do { o = bk; c = (Action)Delegate.Combine(o, value); } while (Interlocked.CompareExchange(ref bk, c, o) != o); } remove { Action o; Action c; do { o = bk; c = (Action)Delegate.Remove(o, value); } while (Interlocked.CompareExchange(ref bk, c, o) != o); } }
+        public event Action IncidentStarted;
 
         void AddEvent(DateTime t, string text) { events.Add(new NetEvent { Time = t, Text = text }); }
 
@@ -455,10 +449,10 @@ namespace MelvoRia
                 sn.Incidents = new List<Incident>(incidents);
                 // The open incident is copied with End = LastTime, so callers never hold the live
                 // cur object.
-                if (cur != null) { var ci = new Incident { Start = cur.Start, End = LastTime, Type = cur.Type, Ongoing = true }; sn.Incidents.Add(ci); }
+                if (cur != null) sn.Incidents.Add(new Incident { Start = cur.Start, End = LastTime, Type = cur.Type, Ongoing = true });
                 sn.Events = new List<NetEvent>(events);
                 sn.Start = Started; sn.End = LastTime; sn.Total = samples.Count; sn.Ok = nOk; sn.Roam = roam;
-                sn.Ssids = string.Join(", ", new List<string>(ssids.Keys).ToArray());
+                sn.Ssids = string.Join(", ", ssids.Keys);
                 return sn;
             }
         }
@@ -477,7 +471,7 @@ namespace MelvoRia
             double[,] plan = { { 0.20, 26, 3 }, { 0.45, 8, 2 }, { 0.62, 2, 3 }, { 0.74, 95, 1 }, { 0.86, 6, 3 } };
             IntervalSec = 2;
             bool roamed = false;
-            for (int t = 0; t < totalSec; t += 2)
+            for (int t = 0; t < totalSec; t += IntervalSec)
             {
                 double f = (double)t / totalSec;
                 int sig = (int)(72 + 10 * Math.Sin(t / 2500.0) + rnd.Next(-3, 4));
@@ -485,9 +479,8 @@ namespace MelvoRia
                 int st = 0;
                 for (int i = 0; i < plan.GetLength(0); i++) if (f >= plan[i, 0] && t < plan[i, 0] * totalSec + plan[i, 1]) st = (int)plan[i, 2];
                 var now = Started.AddSeconds(t);
-                var s = new Sample { T = t, State = st, Signal = st == 3 ? -1 : sig, Rssi = st == 3 ? 0 : -100 + sig / 2,
-                    GwMs = st >= 2 ? -1 : 2 + rnd.Next(0, 6), NetMs = st != 0 ? -1 : 17 + rnd.Next(0, 12) + (rnd.Next(0, 40) == 0 ? rnd.Next(20, 70) : 0) };
-                samples.Add(s);
+                samples.Add(new Sample { T = t, State = st, Signal = st == 3 ? -1 : sig, Rssi = st == 3 ? 0 : -100 + sig / 2,
+                    GwMs = st >= 2 ? -1 : 2 + rnd.Next(0, 6), NetMs = st != 0 ? -1 : 17 + rnd.Next(0, 12) + (rnd.Next(0, 40) == 0 ? rnd.Next(20, 70) : 0) });
                 if (st != 0) { if (cur == null) { cur = new Incident { Start = now, Type = st }; } cur.End = now; }
                 else { if (cur != null) { cur.End = now; incidents.Add(cur); cur = null; } nOk++; }
                 // Exactly one AP change is logged, at 58% of the run, inside the signal dip.
