@@ -354,7 +354,7 @@ namespace MelvoRia
             // Blocks the UI thread for at most 40 × 50 ms = 2 s so the monitor can finish. If it
             // does, the Refresh below calls OnFinished right away. If not, a later timer tick
             // picks it up.
-            for (int i = 0; i < 40 && !mon.Finished; i++) System.Threading.Thread.Sleep(50);
+            for (int i = 0; i < 40 && !mon.Finished; i++) Thread.Sleep(50);
             Refresh();
         }
 
@@ -378,7 +378,7 @@ namespace MelvoRia
             {
                 win.Activate();
                 // The upsell is added only when a Free test ran its full hour.
-                string extra = (!Pro && mon.MaxMinutes >= 60)
+                string extra = (!Pro && mon.MaxMinutes >= FreeMinutes)
                     ? "\n\nÎn versiunea Free testul durează cel mult o oră. " +
                       "Cu Premium (25 lei/lună sau 5 lei/zi) îl poți lăsa toată noaptea."
                     : "";
@@ -487,9 +487,8 @@ namespace MelvoRia
             {
                 T("RemainLabel").Text = "DURATĂ";
                 int sel = SelectedMinutes();
-                // Dur takes seconds here. With FreeMinutes at 60, the 240-minute choice becomes
-                // 14400 s.
-                T("RemainText").Text = sel == 0 ? "nelimitată" : Monitor.Dur(sel * FreeMinutes);
+                // Dur takes seconds here, so the 240-minute choice becomes 14400 s.
+                T("RemainText").Text = sel == 0 ? "nelimitată" : Monitor.Dur(sel * 60);
             }
 
             // indicatorii de sub cele trei cifre
@@ -516,7 +515,7 @@ namespace MelvoRia
                 : (wi.AccessDenied ? "necesită permisiunea Locație" : "");
 
             // măsurătorile de latență
-            T("NetText").Text = (running || demo) && mon.NetMs >= 0 ? (mon.NetMs + " ms") : (running ? "—" : "—");
+            T("NetText").Text = (running || demo) && mon.NetMs >= 0 ? (mon.NetMs + " ms") : "—";
             // Red when a test is running, measurements exist and the last internet ping gave a
             // negative value.
             T("NetText").Foreground = B(running && mon.NetMs < 0 && s.Total > 0 ? "#F87171" : mon.NetMs > 150 ? "#FACC15" : "#E6EAF2");
@@ -617,12 +616,12 @@ namespace MelvoRia
             }
             // minSig starts above any percentage, and only samples with Signal >= 0 count.
             // Example: an average of 62% with one sample at 25% still adds the weak-signal note.
-            int minSig = 101, cnt2 = 0;
+            int minSig = 101, sigCount = 0;
             double sum = 0;
             foreach (var p in s.Samples)
-                if (p.Signal >= 0) { sum += p.Signal; cnt2++; if (p.Signal < minSig) minSig = p.Signal; }
-            if (cnt2 > 0 && (sum / cnt2 < 50 || minSig < 30))
-                body += " Semnalul e slab (medie " + (int)Math.Round(sum / cnt2) + "%, minim " + minSig + "%).";
+                if (p.Signal >= 0) { sum += p.Signal; sigCount++; if (p.Signal < minSig) minSig = p.Signal; }
+            if (sigCount > 0 && (sum / sigCount < 50 || minSig < 30))
+                body += " Semnalul e slab (medie " + (int)Math.Round(sum / sigCount) + "%, minim " + minSig + "%).";
 
             T("VerdictTitle").Text = title;
             T("VerdictTitle").Foreground = B(lvl == 0 ? "#4ADE80" : lvl == 1 ? "#FACC15" : "#F87171");
@@ -869,7 +868,7 @@ namespace MelvoRia
                 o.Filter = "Licență Wi-Fi Stabil (*.wfs)|*.wfs|Toate fișierele|*.*";
                 if (o.ShowDialog(d) == true)
                 {
-                    try { key.Text = System.IO.File.ReadAllText(o.FileName).Trim(); }
+                    try { key.Text = File.ReadAllText(o.FileName).Trim(); }
                     catch (Exception x) { fail(x.Message); }
                 }
             };
