@@ -16,7 +16,7 @@ namespace MelvoRia
         static readonly Pen SigPen = FreezePen(new Pen(new SolidColorBrush(Color.FromRgb(0x60, 0xa5, 0xfa)), 1.6));
         static readonly Pen NetPen = FreezePen(new Pen(new SolidColorBrush(Color.FromRgb(0xa7, 0x8b, 0xfa)), 1.6));
         static readonly Pen GwPen = FreezePen(new Pen(new SolidColorBrush(Color.FromRgb(0x64, 0x74, 0x8b)), 1.1));
-        static readonly Pen Cursor1 = FreezePen(new Pen(new SolidColorBrush(Color.FromArgb(0x90, 0xe6, 0xea, 0xf2)), 1));
+        static readonly Pen CursorPen = FreezePen(new Pen(new SolidColorBrush(Color.FromArgb(0x90, 0xe6, 0xea, 0xf2)), 1));
 
         // Verde / galben / portocaliu / roșu pe stare.
         static readonly Brush[] StateBr = new Brush[] {
@@ -118,19 +118,19 @@ namespace MelvoRia
             // one value it takes index 0. With no values the scale starts from 50.
             int max = netVals.Count > 0 ? netVals[Math.Min(netVals.Count - 1, (int)(netVals.Count * 0.95))] : 50;
             int[] nice = { 50, 100, 150, 200, 300, 500, 1000, 2000 };
-            int gwMax = 50;
+            int latencyMax = 50;
             // Picks the smallest step of at least 1.25 times that value. For example, 90 ms needs
             // 112.5 and gets 150. Above that range the last step, 2000, stays. Both latency lines
             // use this scale and are clipped to it.
-            foreach (int v in nice) { gwMax = v; if (v >= max * 1.25) break; }
+            foreach (int v in nice) { latencyMax = v; if (v >= max * 1.25) break; }
 
             const double stateH = 22, gapL = 26;
             double y0 = top;
             double y1 = y0 + stateH + gapL;
             double signalH = Math.Max(60, (h - y1 - gapL - 22) * 0.45);
             double y3 = y1 + signalH + gapL;
-            // y5 is the latency panel height. The bottom 22 px stay free for the time axis.
-            double y5 = Math.Max(60, h - y3 - 22);
+            // The bottom 22 px stay free for the time axis.
+            double latencyH = Math.Max(60, h - y3 - 22);
 
             dc.DrawText(Text("Stare conexiune", 11, Muted), new Point(left, 0));
             dc.DrawRectangle(Empty, null, new Rect(left, y0, cols, stateH));
@@ -150,10 +150,10 @@ namespace MelvoRia
             Line(dc, agg, left, y1, signalH, 100, SigPen, c => c.Sig);
 
             dc.DrawText(Text("Latență (ms) — internet / router", 11, Muted), new Point(left, y3 - 18));
-            GridLines(dc, left, cols, y3, y5, new[] { 0, gwMax / 2, gwMax }, gwMax, "");
+            GridLines(dc, left, cols, y3, latencyH, new[] { 0, latencyMax / 2, latencyMax }, latencyMax, "");
             // The router line goes first so the internet line is drawn over it.
-            Line(dc, agg, left, y3, y5, gwMax, GwPen, c => c.Gw);
-            Line(dc, agg, left, y3, y5, gwMax, NetPen, c => c.Net);
+            Line(dc, agg, left, y3, latencyH, latencyMax, GwPen, c => c.Gw);
+            Line(dc, agg, left, y3, latencyH, latencyMax, NetPen, c => c.Net);
 
             int[] niceT = { 10, 30, 60, 120, 300, 600, 900, 1800, 3600, 7200, 10800, 21600, 43200 };
             int tickSec = 43200; // implicit 12h
@@ -168,7 +168,7 @@ namespace MelvoRia
             DateTime start = ss.Start;
             // Aligns ticks to wall-clock multiples of tickSec. A start of 10:07:20 with 600 s
             // ticks puts the first tick at 10:10:00, 160 s in.
-            double firstTick = Math.Ceiling((start.TimeOfDay.TotalSeconds) / tickSec) * tickSec - start.TimeOfDay.TotalSeconds;
+            double firstTick = Math.Ceiling(start.TimeOfDay.TotalSeconds / tickSec) * tickSec - start.TimeOfDay.TotalSeconds;
             for (double t = firstTick; t <= span; t += tickSec)
             {
                 double x = left + t / span * cols;
@@ -192,7 +192,7 @@ namespace MelvoRia
             {
                 int k = (int)(hoverX - left);
                 // The cursor runs from the state bar to the bottom of the latency panel.
-                dc.DrawLine(Cursor1, new Point(hoverX, y0), new Point(hoverX, y3 + y5));
+                dc.DrawLine(CursorPen, new Point(hoverX, y0), new Point(hoverX, y3 + latencyH));
                 Col c = agg[k];
                 // The time shown is the middle of the pixel column.
                 DateTime t = start.AddSeconds((k + 0.5) / cols * span);

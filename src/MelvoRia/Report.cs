@@ -66,7 +66,7 @@ namespace MelvoRia
                             desc = Regex.Replace(desc, @"\s+", " ").Trim();
                             if (desc.Length > 600) desc = desc.Substring(0, 600) + "…";
                             // An event without a creation time is stamped with the current time.
-                            list.Add(new object[] { e.TimeCreated ?? DateTime.Now, (int)e.Id, desc });
+                            list.Add(new object[] { e.TimeCreated ?? DateTime.Now, e.Id, desc });
                         }
                         e = list.Count < 500 ? r.ReadEvent() : null;
                     }
