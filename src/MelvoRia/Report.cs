@@ -55,7 +55,7 @@ namespace MelvoRia
                     var e = r.ReadEvent();
                     // At most 500 events are read. A missing or unreadable log yields whatever was
                     // read so far, possibly nothing.
-                    while (e != null && list.Count < 500)
+                    while (e != null)
                     {
                         using (e)
                         {
